@@ -18,10 +18,9 @@ namespace mv.impact.acquire
         //-----------------------------------------------------------------------------
             : base(getErrorCodeAsString(errorCode))
         {
-            errorCodeAsString = getErrorCodeAsString(errorCode);
         }
 
-        public string errorCodeAsString { get; private set; }
+        public string errorCodeAsString { get { return Message; } }
 
         //-----------------------------------------------------------------------------
         public static string getErrorCodeAsString(int errorCode)
