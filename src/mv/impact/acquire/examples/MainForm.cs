@@ -390,8 +390,10 @@ namespace mv.impact.acquire.examples
                                 lastErrorMsg_ = "Error: " + request.requestResult.readS();
                             }
                             // Queues a replacement for the result just taken, whether or not it
-                            // was good.
+                            // was good. The result is already unlocked or handed over, so it is
+                            // cleared for the UnlockRequest after the loop.
                             functionInterface_.imageRequestSingle();
+                            request = null;
                         }
                         else
                         {
@@ -413,7 +415,7 @@ namespace mv.impact.acquire.examples
                     }
                 }
 
-                // request holds the last result that was not handed over, or null.
+                // Each result was unlocked or handed over in the loop, so request is null here.
                 UnlockRequest(request);
                 // The queue is cleared first. The loop below then collects results already
                 // finished, waiting zero time, until no valid number is returned.
