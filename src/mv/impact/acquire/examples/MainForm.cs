@@ -285,20 +285,19 @@ namespace mv.impact.acquire.examples
                     Rectangle r = new Rectangle(xOffset, yOffset, width, height);
                     gfx.DrawRectangle(pen_, r);
                     int centerX = xOffset + width / 2;
-                    // centerY is the rectangle's bottom edge, so the three lines form a triangle
-                    // with its apex at top centre.
-                    int centerY = yOffset + height;
+                    // The three lines form a triangle with its apex at top centre.
+                    int bottomY = yOffset + height;
                     int rightX = xOffset + width;
-                    gfx.DrawLine(pen_, centerX, yOffset, xOffset, centerY);
-                    gfx.DrawLine(pen_, centerX, yOffset, rightX, centerY);
-                    gfx.DrawLine(pen_, xOffset, centerY, rightX, centerY);
+                    gfx.DrawLine(pen_, centerX, yOffset, xOffset, bottomY);
+                    gfx.DrawLine(pen_, centerX, yOffset, rightX, bottomY);
+                    gfx.DrawLine(pen_, xOffset, bottomY, rightX, bottomY);
                     int xCenter = pictureBoxImage.Size.Width / 2;
                     int yCenter = pictureBoxImage.Size.Height / 2;
                     // The radius is a quarter of the smaller client dimension. For example,
                     // 640x480 gives a circle of radius 120 around (320, 240).
-                    int c_offset = Math.Min(xCenter, yCenter) / 2;
+                    int radius = Math.Min(xCenter, yCenter) / 2;
                     // draw an ellipse on the image area
-                    gfx.DrawEllipse(pen_, xCenter - c_offset, yCenter - c_offset, 2 * c_offset, 2 * c_offset);
+                    gfx.DrawEllipse(pen_, xCenter - radius, yCenter - radius, 2 * radius, 2 * radius);
                 }
             }
         }
