@@ -266,17 +266,17 @@ namespace mv.impact.acquire.examples
                     Graphics gfx = e.Graphics;
                     if (pictureBoxImage.Image != null)
                     {
-                        gfx.DrawString(string.Format("Bitmap ({0}x{1}@{2}) processing time: {3} ms ({4})", pictureBoxImage.Image.Width, pictureBoxImage.Image.Height, pictureBoxImage.Image.PixelFormat.ToString(), imageProcessingTimer_.ElapsedMilliseconds, imageProcessingTimer_.Elapsed), font_, Brushes.Red, (float)startX, (float)startY);
+                        gfx.DrawString(string.Format("Bitmap ({0}x{1}@{2}) processing time: {3} ms ({4})", pictureBoxImage.Image.Width, pictureBoxImage.Image.Height, pictureBoxImage.Image.PixelFormat, imageProcessingTimer_.ElapsedMilliseconds, imageProcessingTimer_.Elapsed), font_, Brushes.Red, startX, startY);
                     }
                     if (currentBandwidthMsg_.Length > 0)
                     {
                         startY += 25;
-                        gfx.DrawString(currentBandwidthMsg_, font_, Brushes.Red, (float)startX, (float)startY);
+                        gfx.DrawString(currentBandwidthMsg_, font_, Brushes.Red, startX, startY);
                     }
                     if (lastErrorMsg_.Length > 0)
                     {
                         startY += 25;
-                        gfx.DrawString(lastErrorMsg_, font_, Brushes.Red, (float)startX, (float)startY);
+                        gfx.DrawString(lastErrorMsg_, font_, Brushes.Red, startX, startY);
                     }
                     int xOffset = pictureBoxImage.Size.Width / 4;
                     int yOffset = pictureBoxImage.Size.Height / 4;
