@@ -332,8 +332,7 @@ namespace mv.impact.acquire.examples
                 {
                     requestsInitiallyQueued_++;
                 }
-                TAcquisitionStartStopBehaviour currentAcquisitionStartStopBehaviour = dev_.acquisitionStartStopBehaviour.read();
-                if (currentAcquisitionStartStopBehaviour == TAcquisitionStartStopBehaviour.assbUser)
+                if (dev_.acquisitionStartStopBehaviour.read() == TAcquisitionStartStopBehaviour.assbUser)
                 {
                     result = (TDMR_ERROR)functionInterface_.acquisitionStart();
                     if (result != TDMR_ERROR.DMR_NO_ERROR)
